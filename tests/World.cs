@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using AlleTra;
 using UnityEngine;
 using Xunit;
@@ -20,6 +21,9 @@ namespace OutOfFocus.Tests
         public readonly DiscoverySettings Settings;
         public readonly CelestialBody Sun, Home, Moon, Far;
         public DiscoveryScenario Scenario;
+
+        // The game loads every mod before its scenes; the map code caches a visual mod it did not find.
+        static World() { foreach (string name in new[] { "Atmosphere", "Scatterer", "ParallaxContinued", "Kopernicus" }) Assembly.Load(name); }
 
         public World(GameScenes scene = GameScenes.TRACKSTATION)
         {
@@ -103,6 +107,15 @@ namespace OutOfFocus.Tests
                 vertices = new[] { new Vector3(r, 0, 0), new Vector3(-r, 0, 0), new Vector3(0, r, 0), new Vector3(0, -peak, 0), new Vector3(0, 0, r), new Vector3(0, 0, -r) },
                 triangles = new[] { 0, 2, 4, 4, 2, 1, 1, 2, 5, 5, 2, 0, 0, 4, 3, 4, 1, 3, 1, 5, 3, 5, 0, 3 }
             };
+        }
+
+        /// <summary>The map view's camera: a Camera with the game's PlanetariumCamera beside it.</summary>
+        public Camera MapCamera()
+        {
+            GameObject camera = Root("Map camera");
+            camera.AddComponent<Camera>();
+            camera.AddComponent<PlanetariumCamera>();
+            return PlanetariumCamera.Camera;
         }
 
         public static void Frames(int count) { for (int i = 0; i < count; i++) Host.RunFrame(); }

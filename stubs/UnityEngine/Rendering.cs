@@ -100,7 +100,7 @@ namespace UnityEngine
             { "KSP/Unlit", new[] { "_Color", "_MainTex" } },
             { "KSP/Emissive/Diffuse", new[] { "_Color", "_MainTex", "_Emissive", "_EmissiveColor" } },
             { "Terrain/Scaled Planet (RimAerial)", new[] { "_Color", "_MainTex", "_BumpMap", "_SpecColor", "_Shininess" } },
-            { "KSP/Scenery/Atmosphere", new[] { "_Color", "_MainTex" } },
+            { "KSP/Atmosphere", new[] { "_Color", "_MainTex" } },
         };
         readonly HashSet<int> properties = new HashSet<int>();
 
