@@ -58,7 +58,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf { get { return active; } }
         public bool activeInHierarchy
         {
             get { return active && this && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }

@@ -180,7 +180,6 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) { values[id] = value; }
         public Texture GetTexture(int id) { object value; return values.TryGetValue(id, out value) ? value as Texture : null; }
         public void SetVector(int id, Vector4 value) { values[id] = value; }
-        public Vector4 GetVector(int id) { object value; return values.TryGetValue(id, out value) && value is Vector4 ? (Vector4)value : default(Vector4); }
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.values) values[pair.Key] = pair.Value; }
     }
 

@@ -160,7 +160,6 @@ namespace UnityEngine.Rendering
         readonly Color[] pixels;
         readonly bool finished;
         internal AsyncGPUReadbackRequest(Color[] pixels, bool done) { this.pixels = pixels; finished = done; }
-        public bool done { get { return finished; } }
         public bool hasError { get { return finished && pixels == null; } }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
