@@ -12,11 +12,6 @@ namespace OutOfFocus.Tests
             return node.GetValues("discoveredBody");
         }
 
-        static void ChangeSoi(Vessel vessel, CelestialBody from, CelestialBody to)
-        {
-            GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(vessel, from, to));
-        }
-
         [Fact]
         public void LateUpdateDiscoversHomeAndVesselBodiesSilentlyButNotDebrisDroppedOrDead()
         {
@@ -42,9 +37,9 @@ namespace OutOfFocus.Tests
             {
                 world.Start();
                 Vessel ship = world.Vessel("Ship", world.Home);
-                ChangeSoi(ship, world.Home, world.Moon);
-                ChangeSoi(ship, world.Moon, world.Home);
-                ChangeSoi(ship, world.Home, world.Moon);
+                World.ChangeSoi(ship, world.Home, world.Moon);
+                World.ChangeSoi(ship, world.Moon, world.Home);
+                World.ChangeSoi(ship, world.Home, world.Moon);
                 Assert.Equal(new[] { "First close-up images of Mun" }, ScreenMessages.Posted);
             }
         }
@@ -56,9 +51,9 @@ namespace OutOfFocus.Tests
             {
                 world.Start();
                 Vessel ship = world.Vessel("Ship", world.Moon);
-                ChangeSoi(ship, world.Moon, world.Home);
+                World.ChangeSoi(ship, world.Moon, world.Home);
                 world.Settings.discoveryMessages = false;
-                ChangeSoi(ship, world.Home, world.Far);
+                World.ChangeSoi(ship, world.Home, world.Far);
                 Assert.Empty(ScreenMessages.Posted);
                 FlightGlobals.Vessels.Clear();
                 Assert.Equal(new[] { "Jool", "Kerbin" }, Saved(world));

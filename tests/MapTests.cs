@@ -1,4 +1,3 @@
-using System.Linq;
 using AlleTra;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -8,24 +7,7 @@ namespace OutOfFocus.Tests
 {
     public class MapTests
     {
-        static readonly int MainTex = Shader.PropertyToID("_MainTex");
-
         static MeshRenderer Original(CelestialBody body) { return body.scaledBody.GetComponent<MeshRenderer>(); }
-
-        static MeshRenderer Proxy(CelestialBody body)
-        {
-            Transform proxy = Enumerable.Range(0, body.scaledBody.transform.childCount)
-                .Select(body.scaledBody.transform.GetChild).FirstOrDefault(child => child.gameObject.name == "Out of focus Map Globe");
-            return proxy == null ? null : proxy.GetComponent<MeshRenderer>();
-        }
-
-        /// <summary>The image the proxy globe draws the body with.</summary>
-        static Texture Shown(CelestialBody body)
-        {
-            var block = new MaterialPropertyBlock();
-            Proxy(body).GetPropertyBlock(block);
-            return block.GetTexture(MainTex);
-        }
 
         [Fact]
         public void AnUndiscoveredBodyIsDrawnByADownsampledProxyUntilAVesselReachesIt()
@@ -36,20 +18,20 @@ namespace OutOfFocus.Tests
                 World.Frames(8);
                 Assert.True(Original(world.Moon).forceRenderingOff);
                 Assert.False(Original(world.Home).forceRenderingOff);
-                var shown = Assert.IsType<RenderTexture>(Shown(world.Moon));
+                var shown = Assert.IsType<RenderTexture>(World.Shown(world.Moon));
                 Assert.InRange(shown.width, 2, world.Settings.TextureWidth(world.Home, world.Moon));
                 Assert.Equal(FilterMode.Bilinear, shown.filterMode);
 
                 world.Settings.blur = false;
                 World.Frames(8);
-                Assert.Equal(FilterMode.Point, Shown(world.Moon).filterMode);
+                Assert.Equal(FilterMode.Point, World.Shown(world.Moon).filterMode);
 
                 Vessel ship = world.Vessel("Ship", world.Home);
-                GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(ship, world.Home, world.Moon));
+                World.ChangeSoi(ship, world.Home, world.Moon);
                 Assert.False(Original(world.Moon).forceRenderingOff);
-                Assert.Null(Proxy(world.Moon));
+                Assert.Null(World.Proxy(world.Moon));
                 Host.RunFrame();
-                Assert.Null(Proxy(world.Moon));
+                Assert.Null(World.Proxy(world.Moon));
                 Assert.True(Original(world.Far).forceRenderingOff);
             }
         }
@@ -63,10 +45,10 @@ namespace OutOfFocus.Tests
                 surface.SetTexture("_MainTex", World.Surface(512, 256, Color.black));
                 world.Start();
                 World.Frames(8);
-                var shown = Assert.IsType<Texture2D>(Shown(world.Moon));
+                var shown = Assert.IsType<Texture2D>(World.Shown(world.Moon));
                 Assert.Equal(1, shown.width);
                 Assert.Equal(world.Moon.orbitDriver.orbitColor, shown.GetPixel(0, 0));
-                Assert.IsType<RenderTexture>(Shown(world.Far));
+                Assert.IsType<RenderTexture>(World.Shown(world.Far));
             }
         }
 
@@ -86,7 +68,7 @@ namespace OutOfFocus.Tests
                 GameEvents.OnMapExited.Fire();
                 Assert.All(hidden, body => Assert.False(Original(body).forceRenderingOff));
                 Host.RunFrame();
-                Assert.All(hidden, body => Assert.Null(Proxy(body)));
+                Assert.All(hidden, body => Assert.Null(World.Proxy(body)));
 
                 MapView.MapIsEnabled = true;
                 World.Frames(2);

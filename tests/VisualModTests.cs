@@ -22,8 +22,7 @@ namespace OutOfFocus.Tests
 
         static void Arrive(World world, CelestialBody body)
         {
-            Vessel probe = world.Vessel("Probe to " + body.bodyName, world.Home);
-            GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(probe, world.Home, body));
+            World.ChangeSoi(world.Vessel("Probe to " + body.bodyName, world.Home), world.Home, body);
         }
 
         static Renderer Child(GameObject parent, string name, string shader = null)
@@ -33,18 +32,6 @@ namespace OutOfFocus.Tests
             var renderer = child.AddComponent<MeshRenderer>();
             if (shader != null) renderer.sharedMaterials = new[] { new Material(Shader.Find(shader)) };
             return renderer;
-        }
-
-        static MeshRenderer ProxyRenderer(CelestialBody body)
-        {
-            return Array.Find(body.scaledBody.GetComponentsInChildren<MeshRenderer>(true), r => r.gameObject.name == "Out of focus Map Globe");
-        }
-
-        static Texture ProxyImage(CelestialBody body)
-        {
-            var block = new MaterialPropertyBlock();
-            ProxyRenderer(body).GetPropertyBlock(block);
-            return block.GetTexture(Shader.PropertyToID("_MainTex"));
         }
 
         [Fact]
@@ -96,7 +83,7 @@ namespace OutOfFocus.Tests
                 World.Frames(10);
                 Assert.True(sphere.forceRenderingOff && cloudMesh.forceRenderingOff);
                 Assert.False(screenCopy.enabled);
-                Texture image = ProxyImage(world.Far);
+                Texture image = World.Shown(world.Far);
                 Assert.IsType<RenderTexture>(image);
                 Assert.Contains("Jool clouds", image.name);
             }
@@ -116,7 +103,7 @@ namespace OutOfFocus.Tests
                 Host.RunFrame();
                 // The ring surface draws in the geometry queue, the late atmosphere surface after it.
                 Assert.Equal(new[] { 4010, 2000, 2000 }, Array.ConvertAll(new[] { world.Moon, world.Far, laythe },
-                    body => ProxyRenderer(body).sharedMaterials[0].renderQueue));
+                    body => World.Proxy(body).sharedMaterials[0].renderQueue));
             }
         }
 

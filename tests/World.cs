@@ -118,6 +118,25 @@ namespace OutOfFocus.Tests
             return PlanetariumCamera.Camera;
         }
 
+        public static void ChangeSoi(Vessel vessel, CelestialBody from, CelestialBody to)
+        {
+            GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(vessel, from, to));
+        }
+
+        /// <summary>The proxy globe the mod draws in a body's place, or null.</summary>
+        public static MeshRenderer Proxy(CelestialBody body)
+        {
+            return Array.Find(body.scaledBody.GetComponentsInChildren<MeshRenderer>(true), r => r.gameObject.name == "Out of focus Map Globe");
+        }
+
+        /// <summary>The image the proxy globe draws the body with.</summary>
+        public static Texture Shown(CelestialBody body)
+        {
+            var block = new MaterialPropertyBlock();
+            Proxy(body).GetPropertyBlock(block);
+            return block.GetTexture(Shader.PropertyToID("_MainTex"));
+        }
+
         public static void Frames(int count) { for (int i = 0; i < count; i++) Host.RunFrame(); }
 
         public void Dispose()
