@@ -24,11 +24,11 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original)
         {
-            Object copy = original.Copy();
+            // Meshes hand out and take copies of their arrays, so a shallow copy is a whole one.
+            var copy = (Object)original.MemberwiseClone();
             copy.destroyed = false;
             return copy;
         }
-        internal virtual Object Copy() { return (Object)MemberwiseClone(); }
 
         public static Object[] FindObjectsOfType(Type type)
         {
