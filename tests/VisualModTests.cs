@@ -90,6 +90,27 @@ namespace OutOfFocus.Tests
         }
 
         [Fact]
+        public void AParallaxScaledColourMapWithItsTilingBecomesTheProxyImageInsteadOfTheOwnSurface()
+        {
+            using (var world = new World())
+            {
+                var parallax = new Material(Shader.Find("Parallax/Scaled Planet"));
+                Texture2D colors = World.Surface(512, 256, new Color(.5f, .5f, .5f));
+                colors.name = "Mun colour map";
+                parallax.SetTexture("_ColorMap", colors);
+                parallax.SetTextureScale("_ColorMap", new Vector2(2, 1));
+                parallax.SetTextureOffset("_ColorMap", new Vector2(.5f, 0));
+                world.Moon.scaledBody.AddComponent<ScaledOnDemandComponent>().scaledBody = new ScaledBody { scaledMaterial = parallax };
+                world.Start();
+                World.Frames(8);
+                Assert.Contains("Mun colour map", Assert.IsType<RenderTexture>(World.Shown(world.Moon)).name);
+                var block = new MaterialPropertyBlock();
+                World.Proxy(world.Moon).GetPropertyBlock(block);
+                Assert.Equal(new Vector4(2, 1, .5f, 0), block.GetVector(Shader.PropertyToID("_MainTex_ST")));
+            }
+        }
+
+        [Fact]
         public void AtmosphereBodiesOfARingedSystemTakeTheRingSurface()
         {
             using (var world = new World())

@@ -89,7 +89,8 @@ namespace UnityEngine
         static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         static readonly List<string> Names = new List<string>();
         static readonly Dictionary<string, Shader> Found = new Dictionary<string, Shader>();
-        // The shaders a game build carries, by name, with their property names.
+        // The shaders a game build carries, by name, with their property names; the last stands for
+        // Parallax Continued's scaled-planet shader.
         static readonly Dictionary<string, string[]> Table = new Dictionary<string, string[]>
         {
             { "Standard", new[] { "_Color", "_MainTex", "_Glossiness", "_BumpMap", "_MetallicGlossMap", "_OcclusionMap",
@@ -101,6 +102,7 @@ namespace UnityEngine
             { "KSP/Emissive/Diffuse", new[] { "_Color", "_MainTex", "_Emissive", "_EmissiveColor" } },
             { "Terrain/Scaled Planet (RimAerial)", new[] { "_Color", "_MainTex", "_BumpMap", "_SpecColor", "_Shininess" } },
             { "KSP/Atmosphere", new[] { "_Color", "_MainTex" } },
+            { "Parallax/Scaled Planet", new[] { "_ColorMap" } },
         };
         readonly HashSet<int> properties = new HashSet<int>();
 
@@ -180,6 +182,7 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) { values[id] = value; }
         public Texture GetTexture(int id) { object value; return values.TryGetValue(id, out value) ? value as Texture : null; }
         public void SetVector(int id, Vector4 value) { values[id] = value; }
+        public Vector4 GetVector(int id) { object value; return values.TryGetValue(id, out value) ? (Vector4)value : default(Vector4); }
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.values) values[pair.Key] = pair.Value; }
     }
 
