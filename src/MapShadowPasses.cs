@@ -132,11 +132,10 @@ namespace AlleTra
 
 		private void RestoreParallax()
 		{
-			// Entries go back only while the renderer still publishes the same list objects
-			// holding exactly the retained entries; otherwise the recorded indices would land in
-			// the wrong place.
+			// Entries go back only while the renderer, enabled or not, still publishes the same list
+			// objects holding exactly the retained entries; otherwise the recorded indices would land
+			// in the wrong place.
 			if (removed.Count != 0 && parallaxRenderer != null &&
-				parallaxRenderer.isActiveAndEnabled &&
 				ReferenceEquals(celestialBodies, VisualModApi.Read(parallaxRenderer, "celestialBodies")) &&
 				ReferenceEquals(scaledBodies, VisualModApi.Read(parallaxRenderer, "scaledBodies")) &&
 				ReferenceEquals(meshRenderers, VisualModApi.Read(parallaxRenderer, "meshRenderers")) &&

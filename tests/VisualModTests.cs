@@ -154,7 +154,11 @@ namespace OutOfFocus.Tests
                 Host.RunFrame();
                 AssertShadows(shadows, world.Home);
 
+                // A discovery while the renderer is off puts its entries back all the same.
+                shadows.enabled = false;
                 Arrive(world, world.Moon);
+                Host.RunFrame();
+                shadows.enabled = true;
                 Host.RunFrame();
                 AssertShadows(shadows, world.Moon, world.Home);
                 Arrive(world, world.Far);
