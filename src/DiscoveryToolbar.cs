@@ -73,7 +73,7 @@ namespace AlleTra {
 				window.y = Mathf.Clamp(window.y, 0f, Mathf.Max(0f, Screen.height - window.height));
 				window = GUILayout.Window(WindowId, window, DrawWindow, "Out of focus", GUILayout.Width(Width));
 				// Locks map input while the pointer is over the window, so clicks and scrolling do
-				// not reach the map.
+				// not reach the map or the space center.
 				SetLocked(open && window.Contains(Event.current.mousePosition));
 			} finally {
 				GUI.skin = previous;
@@ -120,7 +120,7 @@ namespace AlleTra {
 			if (value == locked) return;
 			locked = value;
 			if (value) InputLockManager.SetControlLock((ControlTypes)(HighLogic.LoadedScene == GameScenes.TRACKSTATION ?
-				ControlTypes.TRACKINGSTATION_MAPLOCK : ControlTypes.FLIGHT_MAPLOCK), InputLock);
+				ControlTypes.TRACKINGSTATION_MAPLOCK : ControlTypes.KSC_ALL), InputLock);
 			else InputLockManager.RemoveControlLock(InputLock);
 		}
 	}

@@ -30,8 +30,11 @@ namespace AlleTra {
 
         public Texture GetCloudColor(CelestialBody body) {
             Texture found;
-            // The Unity null check makes a destroyed cached texture fall through to a rescan.
+            // The Unity null check makes a destroyed cached texture fall through to a rescan, which
+            // may replace it once it is forgotten.
             if (cloudColors.TryGetValue(body, out found) && found) return found;
+            cloudColors.Remove(body);
+            explicitCloudColors.Remove(body);
             // Colours are only looked up for bodies with an atmosphere and no solid surface, and
             // only when the cloud registry was found.
             if (!body.atmosphere || body.hasSolidSurface || cloudRegistry == null) return null;

@@ -99,7 +99,7 @@ namespace AlleTra
 				{
 					// The boundary did not advance; retry from one second later instead of
 					// searching the same cursor again.
-					watch.Advance(now + 1d);
+					watch.Advance(cursor + 1d);
 					break;
 				}
 			}

@@ -89,7 +89,7 @@ public class GameDatabase
 }
 
 [Flags]
-public enum ControlTypes : ulong { None = 0, FLIGHT_MAPLOCK = 1, TRACKINGSTATION_MAPLOCK = 2 }
+public enum ControlTypes : ulong { None = 0, TRACKINGSTATION_MAPLOCK = 2, KSC_ALL = 4 }
 
 public static class InputLockManager
 {
