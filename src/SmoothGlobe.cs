@@ -68,25 +68,25 @@ namespace AlleTra
 			Vector2[] uv = new Vector2[vertices.Length];
 			int[] triangles = new int[(levels - 1) * (columns - 1) * 6];
 			int level, column;
-			float y1, angle1, angle2;
-			float column2;
-			Vector3 outward1;
+			float v, latitude, longitude;
+			float u;
+			Vector3 outward;
 			int index;
 			for (level = 0; level < levels; level++)
 			{
-				y1 = level / (float)(levels - 1);
-				angle1 = (y1 - 0.5f) * Mathf.PI;
+				v = level / (float)(levels - 1);
+				latitude = (v - 0.5f) * Mathf.PI;
 				for (column = 0; column < columns; column++)
 				{
-					column2 = column / (float)(columns - 1);
-					angle2 = column2 * (2f * Mathf.PI);
-					outward1 = new Vector3(
-						Mathf.Cos(angle1) * Mathf.Cos(angle2), Mathf.Sin(angle1),
-						Mathf.Cos(angle1) * Mathf.Sin(angle2));
+					u = column / (float)(columns - 1);
+					longitude = u * (2f * Mathf.PI);
+					outward = new Vector3(
+						Mathf.Cos(latitude) * Mathf.Cos(longitude), Mathf.Sin(latitude),
+						Mathf.Cos(latitude) * Mathf.Sin(longitude));
 					index = level * columns + column;
-					vertices[index] = bounds.center + outward1 * radius;
-					normals[index] = outward1;
-					uv[index] = new Vector2(column2, y1);
+					vertices[index] = bounds.center + outward * radius;
+					normals[index] = outward;
+					uv[index] = new Vector2(u, v);
 				}
 			}
 			index = 0;
