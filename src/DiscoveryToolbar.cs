@@ -119,8 +119,8 @@ namespace AlleTra {
 			// Lock calls are made only when the state changes.
 			if (value == locked) return;
 			locked = value;
-			if (value) InputLockManager.SetControlLock((ControlTypes)(HighLogic.LoadedScene == GameScenes.TRACKSTATION ?
-				ControlTypes.TRACKINGSTATION_MAPLOCK : ControlTypes.KSC_ALL), InputLock);
+			if (value) InputLockManager.SetControlLock(HighLogic.LoadedScene == GameScenes.TRACKSTATION ?
+				ControlTypes.TRACKINGSTATION_MAPLOCK : ControlTypes.KSC_ALL, InputLock);
 			else InputLockManager.RemoveControlLock(InputLock);
 		}
 	}

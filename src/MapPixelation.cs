@@ -554,8 +554,7 @@ namespace AlleTra
                     globe.FallbackColor = mapColor;
                 }
             }
-            Texture sourceColor = fallback ? (Texture)globe.Fallback : globe.LastColor;
-            Texture color = sourceColor;
+            Texture color = fallback ? (Texture)globe.Fallback : globe.LastColor;
             Vector4 transform = fallback ? new Vector4(1, 1, 0, 0) : globe.LastTransform;
             // The early return avoids rewriting the property block when neither the texture nor
             // its tiling has changed.
@@ -848,7 +847,7 @@ namespace AlleTra
                         if (candidate.HasProperty(property)) block.SetTexture(property,
                             property == detailProperties[0] || property == detailProperties[1] ||
                             property == detailProperties[2] ?
-                            (Texture)Texture2D.normalTexture : Texture2D.blackTexture);
+                            Texture2D.normalTexture : Texture2D.blackTexture);
                 }
                 globe.Renderer.SetPropertyBlock(block, material);
             }
