@@ -197,7 +197,7 @@ namespace AlleTra {
                 // DeclaredOnly misses inherited fields, so each base type is searched in turn.
                 for (Type current = type; current != null && cloudRegistry == null; current = current.BaseType)
                     cloudRegistry = current.GetField("ObjectList",
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        VisualModApi.Static | BindingFlags.DeclaredOnly);
             }
             IList clouds = cloudRegistry == null ? null : cloudRegistry.GetValue(null) as IList;
             return clouds == null ? 0 : clouds.Count;

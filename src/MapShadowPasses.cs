@@ -121,7 +121,7 @@ namespace AlleTra
 			Type type = VisualModApi.FindType(
 				"ParallaxContinued", "Parallax.Scaled_System.RaymarchedShadowsRenderer");
 			FieldInfo field = type == null ? null : type.GetField("Instance",
-				BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				VisualModApi.Static);
 			return field == null ? null : field.GetValue(null) as MonoBehaviour;
 		}
 
@@ -230,7 +230,7 @@ namespace AlleTra
 			"Atmosphere", "Atmosphere.DeferredRaymarchedVolumetricCloudsRenderer");
 		FieldInfo byCamera = managerType == null ? null :
 			managerType.GetField("CameraToDeferredRaymarchedVolumetricCloudsRenderer",
-				BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				VisualModApi.Static);
 		IDictionary renderers = byCamera == null ? null : byCamera.GetValue(null) as IDictionary;
 		if (renderers == null || !renderers.Contains(camera))
 			return;
@@ -245,7 +245,7 @@ namespace AlleTra
 		if (!CanFilter(volumes) || !CanFilter(bounds) || volumes.Count == 0)
 			return;
 		FieldInfo renderingEnabled = raymarched.GetType().GetField(
-			"renderingEnabled", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+			"renderingEnabled", VisualModApi.Instance);
 		object screenRenderer = VisualModApi.Read(raymarched, "deferredRaymarchedRendererToScreen");
 		if (renderingEnabled == null || renderingEnabled.FieldType != typeof(bool) ||
 			!(screenRenderer is MonoBehaviour) || (MonoBehaviour)screenRenderer == null)
@@ -254,7 +254,7 @@ namespace AlleTra
 		}
 		MethodInfo setScreenRendererActive = screenRenderer.GetType().GetMethod(
 			"SetActive",
-			BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
+			VisualModApi.Instance,
 			null,
 			new Type[] { typeof(bool) },
 			null);
@@ -321,7 +321,7 @@ namespace AlleTra
 			Type managerType = VisualModApi.FindType(
 				"Atmosphere", "Atmosphere.ScreenSpaceShadowsManager");
 			FieldInfo instanceField = managerType == null ? null : managerType.GetField("instance",
-				BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				VisualModApi.Static);
 			MonoBehaviour manager = instanceField == null ? null : instanceField.GetValue(null) as MonoBehaviour;
 			if (manager == null || !manager.isActiveAndEnabled)
 				return;
@@ -344,7 +344,7 @@ namespace AlleTra
 			{
 				MethodInfo update = shadows.GetType().GetMethod(
 					"UpdateCommandBuffer",
-					BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
+					VisualModApi.Instance,
 					null,
 					new Type[] { typeof(List<Material>), typeof(List<Material>), typeof(Material) },
 					null);

@@ -57,9 +57,7 @@ namespace AlleTra
 				{
 					// Without DeclaredOnly, GetField on a derived type does not return private
 					// fields of base classes, hence the walk.
-					info = candidate.GetField(field,
-						BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
-						BindingFlags.DeclaredOnly);
+					info = candidate.GetField(field, Instance | BindingFlags.DeclaredOnly);
 				}
 				byName[field] = info;
 			}
